@@ -516,8 +516,7 @@ namespace MSChartPlugin
                     RectangleF region = chart.ChartAreas[0].Position.ToRectangleF();
                     float w = chart.Size.Width * 0.01f;
                     float h = chart.Size.Height * 0.01f;
-                    Region rect = new Region(new RectangleF(region.X * w, region.Y * h, region.Width * w, region.Height * h));
-
+                    using (Region rect = new Region(new RectangleF(region.X * w, region.Y * h, region.Width * w, region.Height * h)))
                     if (rect.IsVisible(e.Location))
                     {
                         _dragInitiated = true;
@@ -577,8 +576,7 @@ namespace MSChartPlugin
                     RectangleF region = chart.ChartAreas[0].Position.ToRectangleF();
                     float w = chart.Size.Width * 0.01f;
                     float h = chart.Size.Height * 0.01f;
-                    Region rect = new Region(new RectangleF(region.X * w, region.Y * h, region.Width * w, region.Height * h));
-
+                    using (Region rect = new Region(new RectangleF(region.X * w, region.Y * h, region.Width * w, region.Height * h)))
                     if (rect.IsVisible(e.Location))
                     {
                         _dragInitiated = true;
@@ -639,8 +637,7 @@ namespace MSChartPlugin
                     RectangleF region = chart.ChartAreas[0].Position.ToRectangleF();
                     float w = chart.Size.Width * 0.01f;
                     float h = chart.Size.Height * 0.01f;
-                    Region rect = new Region(new RectangleF(region.X * w, region.Y * h, region.Width * w, region.Height * h));
-
+                    using (Region rect = new Region(new RectangleF(region.X * w, region.Y * h, region.Width * w, region.Height * h)))
                     if (rect.IsVisible(e.Location))
                     {
                         // Only the sign of wheelDelta counts. Each step moves both ends 10% of the
@@ -938,7 +935,8 @@ namespace MSChartPlugin
 
             // When the region is focused, its BackColor shows through the transparent pixels.
             if (Focused && BackColor != Color.Transparent)
-                g.FillRectangle(new SolidBrush(BackColor), _chart.ClientRectangle);            
+                using (SolidBrush brush = new SolidBrush(BackColor))
+                    g.FillRectangle(brush, _chart.ClientRectangle);
 
             Bitmap bmp = new Bitmap(Size.Width, Size.Height);
             _chart.DrawToBitmap(bmp, new Rectangle(new Point(0, 0), _chart.Size));
@@ -946,6 +944,7 @@ namespace MSChartPlugin
             // labels.
             bmp.MakeTransparent(Color.GhostWhite);
             g.DrawImage(bmp, new Point(0, 0));
+            bmp.Dispose();
 
             g.Restore(gs);
         }

@@ -97,6 +97,16 @@ namespace MSChartPlugin.Tests
             Assert.Equal(255, bmp.GetPixel(30 + 100, 40 + 1).A);
             Assert.Equal(0, bmp.GetPixel(30 + 50, 40 + 50).A);
             Assert.Equal(0, bmp.GetPixel(100, 1).A);
+
+            // Each repaint frees the region-sized bitmap it draws through: 20 repaints of a
+            // 1000 by 1000 region would otherwise hold 4 MB or more each.
+            ChartBase large = NewRegion();
+            large.Size = new Size(1000, 1000);
+            Paint(large, Point.Empty).Dispose();
+            long before = System.Diagnostics.Process.GetCurrentProcess().WorkingSet64;
+            for (int i = 0; i < 20; i++)
+                Paint(large, Point.Empty).Dispose();
+            Assert.InRange(System.Diagnostics.Process.GetCurrentProcess().WorkingSet64 - before, long.MinValue, 40000000);
         }
 
         [Fact]
