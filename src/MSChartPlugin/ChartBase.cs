@@ -38,7 +38,7 @@ namespace MSChartPlugin
         public override PropertyDescriptorCollection GetProperties(ITypeDescriptorContext context, object value, Attribute[] attributes)
         {
             return new PropertyDescriptorCollection
-                (TypeDescriptor.GetProperties(typeof(T)).Cast<PropertyDescriptor>().ToList().ToArray());
+                (TypeDescriptor.GetProperties(typeof(T)).Cast<PropertyDescriptor>().ToArray());
         }
     }
 
@@ -90,7 +90,7 @@ namespace MSChartPlugin
 
             Points = region.Points;
 
-            Size = new Size(region.Size.Width, region.Size.Height);
+            Size = region.Size;
         }
 
         /// <summary>
@@ -377,7 +377,7 @@ namespace MSChartPlugin
         protected override void Resize()
         {
             if (_chart != null)
-                _chart.Size = new System.Drawing.Size(Size.Width, Size.Height);                            
+                _chart.Size = Size;
            
             Update();
         }
