@@ -221,7 +221,7 @@ namespace MSChartPlugin
                 // Value types take every readable and writable property; reference types only
                 // those that carry at least one custom attribute.
                 List<PropertyInfo> props = t.GetProperties()
-                                            .Where(p => ((!t.IsClass || p.GetCustomAttributes(false).Any()) && p.CanRead) && (p.CanWrite)).ToList();
+                                            .Where(p => (!t.IsClass || p.GetCustomAttributes(false).Any()) && p.CanRead && p.CanWrite).ToList();
 
                 if (props.Any())
                 {
@@ -536,8 +536,8 @@ namespace MSChartPlugin
                         // Converts the pixel movement into axis units as range over plot width.
                         // E.g. a range of 10 over a 200 pixel area is 0.05 per pixel, so moving 20
                         // pixels right lowers both limits by 1 and the content follows the mouse.
-                        double p = ((((chart.XAxis.Maximum - chart.XAxis.Minimum)) /
-                            ((0.01f * chart.ChartAreas[0].Position.Width) * chart.Size.Width)) * (e.X - _lastPoint.X));
+                        double p = (chart.XAxis.Maximum - chart.XAxis.Minimum) /
+                            (0.01f * chart.ChartAreas[0].Position.Width * chart.Size.Width) * (e.X - _lastPoint.X);
                         // Both limits move by the same amount, so the range width is unchanged.
                         chart.XAxis.Minimum -= p;
                         chart.XAxis.Maximum -= p;
@@ -595,8 +595,8 @@ namespace MSChartPlugin
                         // Screen Y grows downward, so the offset is added. E.g. dragging down 20
                         // pixels over the 2-unit range on a 200 pixel high area raises both limits
                         // by 0.2, and the content moves down with the mouse.
-                        var p = ((((chart.YAxis.Maximum - chart.YAxis.Minimum)) /
-                            ((0.01f * chart.ChartAreas[0].Position.Height) * chart.Size.Height)) * (e.Y - _lastPoint.Y));
+                        var p = (chart.YAxis.Maximum - chart.YAxis.Minimum) /
+                            (0.01f * chart.ChartAreas[0].Position.Height * chart.Size.Height) * (e.Y - _lastPoint.Y);
                         chart.YAxis.Minimum += p;
                         chart.YAxis.Maximum += p;
 
