@@ -243,15 +243,15 @@ namespace MSChartPlugin
                                 {
                                     PropertyInfo pinfo = props.Find(p => p.Name == reader.Name);
 
-                                    string _path = path + "." + pinfo.Name;
+                                    string childPath = path + "." + pinfo.Name;
 
                                     try
                                     {
                                         // The current value is read first, so a nested object is
                                         // filled in place and then written back.
-                                        object prop = Extensions.GetPropValue(this, _path);                                  
+                                        object prop = Extensions.GetPropValue(this, childPath);                                  
 
-                                        DeserializeProperty(reader, parsingContext, pinfo, ref prop, ref _path);
+                                        DeserializeProperty(reader, parsingContext, pinfo, ref prop, ref childPath);
 
                                         // result may be a boxed struct; the caller writes it back
                                         // in turn. Any failure is swallowed, so that property
@@ -325,9 +325,9 @@ namespace MSChartPlugin
                     {
                         foreach (PropertyInfo pinfo in props)
                         {
-                            string _path = path + "." + pinfo.Name;
+                            string childPath = path + "." + pinfo.Name;
 
-                            SerializeProperty(writer, parsingContext, pinfo, ref _path);
+                            SerializeProperty(writer, parsingContext, pinfo, ref childPath);
                         }
                     }
                     else
